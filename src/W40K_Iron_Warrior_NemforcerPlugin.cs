@@ -1,14 +1,12 @@
 using BepInEx;
 using BepInEx.Configuration;
 using RoR2;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using Object = System.Object;
 using MonoMod.RuntimeDetour.HookGen;
 
 namespace W40K_Iron_Warrior_Nemforcer

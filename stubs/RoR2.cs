@@ -122,9 +122,3 @@ namespace RoR2
         }
     }
 }
-
-namespace RoR2.Skills
-{
-    /// <summary>The plug-in imports this namespace; the stand-in needs one type for it to exist.</summary>
-    public class SkillDef : ScriptableObject { }
-}
