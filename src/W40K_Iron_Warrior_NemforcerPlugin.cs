@@ -89,15 +89,15 @@ namespace W40K_Iron_Warrior_Nemforcer
         private static void BodyCatalogInit()
         {
             // so assigning skins in Awake never runs twice
-            var m = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
-            HookEndpointManager.Add(m, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            var awake = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
+            HookEndpointManager.Add(awake, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
             AddNemesisEnforcerBodyNemforcerFortyKIWSkin();
             AddNemesisEnforcerBodyNemforcerFortyKIWAltSkin();
 
             // Must remove the same method and delegate pairing that was added; if either Add call
             // above throws, this line is never reached and SkinDef.Awake stays empty.
-            HookEndpointManager.Remove(m, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Remove(awake, (Action<Action<SkinDef>, SkinDef>)Nothing);
         }
 
         private static void AddNemesisEnforcerBodyNemforcerFortyKIWSkin()
